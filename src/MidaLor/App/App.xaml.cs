@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace MidaLor
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
