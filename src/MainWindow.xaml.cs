@@ -947,7 +947,13 @@ namespace MidaLor
                             entry.FullName.StartsWith("shaderpacks/", StringComparison.OrdinalIgnoreCase) ||
                             entry.FullName.StartsWith("resourcepacks/", StringComparison.OrdinalIgnoreCase))
                         {
-                            var destinationPath = Path.Combine(basePath, entry.FullName);
+                            var destinationPath = Path.GetFullPath(Path.Combine(basePath, entry.FullName));
+
+                            // 親フォルダへ遡る名前のエントリをゲームフォルダの外へ書き出さない
+                            if (!destinationPath.StartsWith(Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                            {
+                                throw new InvalidDataException($"ModPackにゲームフォルダの外を指すファイルがあります：{entry.FullName}");
+                            }
                             
                             if (string.IsNullOrEmpty(entry.Name))
                             {

@@ -20,6 +20,7 @@ namespace MidaLor.Tests
             var empty = JsonSerializer.Deserialize<LauncherSettings>("{}")!;
             Assert.Equal(LauncherBehavior.KeepOpen, empty.LauncherBehavior);
             Assert.Equal(4096, empty.MaximumRamMb);
+            Assert.StartsWith("https://", empty.ModpackUrl);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace MidaLor
         public int MaximumRamMb { get; set; } = 4096;
 
         [JsonPropertyName("modpackUrl")]
-        public string ModpackUrl { get; set; } = "http://modpack-server.example/MainServerFile.zip";
+        public string ModpackUrl { get; set; } = "https://modpack-server.example/MainServerFile.zip";
 
         [JsonPropertyName("updateServerUrl")]
         public string UpdateServerUrl { get; set; } = "https://modpack-server.example/launcher";

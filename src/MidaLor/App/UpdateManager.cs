@@ -53,6 +53,12 @@ namespace MidaLor
                     return;
                 }
 
+                // 改ざんされたインストーラーを実行しないよう、HTTPS で取得した更新情報とインストーラーだけを使う
+                if (new Uri(versionUrl).Scheme != Uri.UriSchemeHttps || new Uri(updateInfo.DownloadUrl).Scheme != Uri.UriSchemeHttps)
+                {
+                    throw new InvalidOperationException("更新サーバーとインストーラーのURLは https:// である必要があります。");
+                }
+
                 // インストーラーを一時フォルダにダウンロード
                 var installerPath = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(updateInfo.DownloadUrl).LocalPath));
                 using (var client = new HttpClient())
