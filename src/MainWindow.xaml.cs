@@ -15,7 +15,6 @@ using CmlLib.Core;
 using CmlLib.Core.Auth;
 using CmlLib.Core.Version;
 using CmlLib.Core.Auth.Microsoft;
-using LauncherSettings = MidaLor.LauncherSettings;
 
 namespace MidaLor
 {
