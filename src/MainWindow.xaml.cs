@@ -1005,10 +1005,10 @@ namespace MidaLor
             try
             {
                 // modpack_version.txtを確認
-                var legacyVersionPath = Path.Combine(basePath, "modpack_version.txt");
-                if (File.Exists(legacyVersionPath))
+                var versionFilePath = Path.Combine(basePath, "modpack_version.txt");
+                if (File.Exists(versionFilePath))
                 {
-                    var version = await File.ReadAllTextAsync(legacyVersionPath);
+                    var version = await File.ReadAllTextAsync(versionFilePath);
                     stats.ModpackVersion = version.Trim();
                 }
                 else
