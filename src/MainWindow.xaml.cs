@@ -1133,7 +1133,7 @@ namespace MidaLor
                         await File.WriteAllBytesAsync(libFullPath, libBytes);
                         downloadedLibs++;
 
-                        var progress = totalLibs > 0 ? (int)((downloadedLibs * 100) / totalLibs) : 0;
+                        var progress = totalLibs > 0 ? (downloadedLibs * 100) / totalLibs : 0;
                         Dispatcher.Invoke(() =>
                         {
                             ProgressBar.Value = progress;
