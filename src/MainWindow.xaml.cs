@@ -937,6 +937,7 @@ namespace MidaLor
                 {
                     var totalEntries = archive.Entries.Count;
                     var currentEntry = 0;
+                    var gameFolderPrefix = Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                     foreach (var entry in archive.Entries)
                     {
@@ -949,7 +950,7 @@ namespace MidaLor
                             var destinationPath = Path.GetFullPath(Path.Combine(basePath, entry.FullName));
 
                             // 親フォルダへ遡る名前のエントリをゲームフォルダの外へ書き出さない
-                            if (!destinationPath.StartsWith(Path.GetFullPath(basePath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                            if (!destinationPath.StartsWith(gameFolderPrefix, StringComparison.OrdinalIgnoreCase))
                             {
                                 throw new InvalidDataException($"ModPackにゲームフォルダの外を指すファイルがあります：{entry.FullName}");
                             }
